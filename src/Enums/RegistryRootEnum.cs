@@ -1,0 +1,14 @@
+namespace Installer.Enums
+{
+    /// <summary>
+    /// The registry hives that RegistryHelper opens.
+    /// </summary>
+    public enum RegistryRootEnum
+    {
+        HKCR,
+        HKCU,
+        HKLM,
+        HKU,
+        HKCC
+    }
+}
