@@ -58,7 +58,7 @@ namespace Installer.Tests
             return data;
         }
 
-        RegistryDataModel Install(RegistryDataModel data)
+        void Install(RegistryDataModel data)
         {
             data.InstalledVersion = new Version(2, 1, 0);
             data.InstallerVersion = new Version(1, 5);
@@ -73,7 +73,6 @@ namespace Installer.Tests
             data.URLUpdateInfo = "http://localhost/update";
             installedName = data.ApplicationName;
             RegistryHelper.Write(data);
-            return data;
         }
 
         static object ReadValue(RegistryKey root, string subKey, string name = "")
@@ -87,7 +86,7 @@ namespace Installer.Tests
         [Fact]
         public void Write_RecordsUninstallEntryAssociationsPathAndProtocol()
         {
-            var data = Install(Read("write tool"));
+            Install(Read("write tool"));
             var exePath = Path.Combine(folder, "app", "write tool.exe");
             var entry = Uninstall64 + @"\write tool";
 
