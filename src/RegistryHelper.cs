@@ -326,8 +326,7 @@ namespace Installer.Helpers
             // delte extensions
             foreach (var ext in data.Extensions)
             {
-                // Deletes the whole extension key, not only its default value.
-                DeleteSubkeyTree(RegistryRootEnum.HKCR, ext);
+                RemoveExtension(ext, progIdKey);
             }
 
             RemoveCustomFilesAssotiations(data);
@@ -347,9 +346,31 @@ namespace Installer.Helpers
                 // delete custom extensions
                 foreach (var ext in customAssotiation.Extentions)
                 {
-                    DeleteSubkeyTree(RegistryRootEnum.HKCR, ext);
+                    RemoveExtension(ext, customProgIdKey);
                 }
             }
+        }
+
+        static void RemoveExtension(string ext, string progIdKey)
+        {
+            using (var registryKey = GetRegKey(RegistryRootEnum.HKCR, ext))
+            {
+                // Other programs and the system keep their handlers under a shared extension key, so
+                // only a default value that still names this progId is removed, and the key itself
+                // only when nothing else is left in it.
+                if (registryKey == null || (registryKey.GetValue(string.Empty) as string) != progIdKey)
+                {
+                    return;
+                }
+
+                registryKey.DeleteValue(string.Empty);
+                if (registryKey.ValueCount > 0 || registryKey.SubKeyCount > 0)
+                {
+                    return;
+                }
+            }
+
+            DeleteSubkeyTree(RegistryRootEnum.HKCR, ext);
         }
 
         static void SetApplicationPath(string manufacturerName, string appName, string pathToExe)

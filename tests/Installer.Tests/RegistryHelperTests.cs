@@ -34,6 +34,8 @@ namespace Installer.Tests
                 RegistryHelper.Remove(Read(installedName));
             }
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + Manufacturer, false);
+            Registry.ClassesRoot.DeleteSubKeyTree(".sharetooldoc", false);
+            Registry.ClassesRoot.DeleteSubKeyTree(".sharetoolproj", false);
             Registry.LocalMachine.DeleteSubKeyTree(Uninstall32 + @"\legacy32key", false);
             Registry.LocalMachine.DeleteSubKeyTree(Uninstall64 + @"\legacytool1", false);
             using (var arp = Registry.LocalMachine.CreateSubKey(UfhArp))
@@ -153,6 +155,26 @@ namespace Installer.Tests
             Assert.Null(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Classes\removetool"));
             Assert.Equal(string.Empty, RegistryHelper.GetApplicationPath(Manufacturer, "remove tool"));
             Assert.False(Read("remove tool").IsInstalled);
+        }
+
+        [Fact]
+        public void Remove_KeepsWhatOtherProgramsHoldInSharedExtensionKeys()
+        {
+            Install(Read("share tool"));
+            using (var key = Registry.ClassesRoot.CreateSubKey(@".sharetooldoc\OpenWithProgids"))
+            {
+                key.SetValue("other.program", string.Empty);
+            }
+            using (var key = Registry.ClassesRoot.CreateSubKey(".sharetoolproj"))
+            {
+                key.SetValue(string.Empty, "other.program");
+            }
+
+            RegistryHelper.Remove(Read("share tool"));
+
+            Assert.Null(ReadValue(Registry.ClassesRoot, ".sharetooldoc"));
+            Assert.Equal(string.Empty, ReadValue(Registry.ClassesRoot, @".sharetooldoc\OpenWithProgids", "other.program"));
+            Assert.Equal("other.program", ReadValue(Registry.ClassesRoot, ".sharetoolproj"));
         }
 
         [Fact]
