@@ -91,9 +91,12 @@ namespace Installer.Helpers
         {
             // DeleteSubKeyTree throws on a missing key, so absence is checked first and treated as
             // already done.
-            if (GetRegKey(root, subKey) == null)
+            using (var registryKey = GetRegKey(root, subKey))
             {
-                return;
+                if (registryKey == null)
+                {
+                    return;
+                }
             }
 
             switch (root)
@@ -120,11 +123,13 @@ namespace Installer.Helpers
 
         static void RemoveValue(RegistryRootEnum root, string subKey, string value)
         {
-            var registryKey = GetRegKey(root, subKey);
-            // DeleteValue throws for an absent name, hence the check.
-            if (registryKey != null && registryKey.GetValueNames().Contains(value))
+            using (var registryKey = GetRegKey(root, subKey))
             {
-                registryKey.DeleteValue(value);
+                // DeleteValue throws for an absent name, hence the check.
+                if (registryKey != null && registryKey.GetValueNames().Contains(value))
+                {
+                    registryKey.DeleteValue(value);
+                }
             }
         }
 
@@ -218,6 +223,7 @@ namespace Installer.Helpers
 
                 var publ = subKey.GetValue("Publisher")?.ToString();
                 var disp = subKey.GetValue("DisplayName")?.ToString();
+                subKey.Dispose();
                 // Both Publisher and DisplayName must be present and must equal the arguments
                 // exactly, case included.
                 if (string.IsNullOrEmpty(publ) || string.IsNullOrEmpty(disp) || publ != manufacturerName || disp != appName)
@@ -235,29 +241,32 @@ namespace Installer.Helpers
                     break;
                 }
             }
+            regKey.Dispose();
             return result;
         }
 
         static string GetUfhArpValueName(string uninstallKeyNodeName)
         {
-            var regKey = GetRegKey(RegistryRootEnum.HKLM, UfhArpKeyName);
-            if (regKey == null)
+            using (var regKey = GetRegKey(RegistryRootEnum.HKLM, UfhArpKeyName))
             {
-                return null;
-            }
-
-            var names = regKey.GetValueNames();
-            foreach (var name in names)
-            {
-                // Only multi-string values are considered. A value matches when the uninstall key
-                // name ends with one of its entries, and the first matching value name is
-                // returned.
-                if (!(regKey.GetValue(name) is string[] arpNames) || !arpNames.Any(x => uninstallKeyNodeName.EndsWith(x)))
+                if (regKey == null)
                 {
-                    continue;
+                    return null;
                 }
 
-                return name;
+                var names = regKey.GetValueNames();
+                foreach (var name in names)
+                {
+                    // Only multi-string values are considered. A value matches when the uninstall key
+                    // name ends with one of its entries, and the first matching value name is
+                    // returned.
+                    if (!(regKey.GetValue(name) is string[] arpNames) || !arpNames.Any(x => uninstallKeyNodeName.EndsWith(x)))
+                    {
+                        continue;
+                    }
+
+                    return name;
+                }
             }
 
             return null;
@@ -493,6 +502,7 @@ namespace Installer.Helpers
                 {
                     legacyDataModel.UfhArpValueNameList.Add(arpName32);
                 }
+                uninstallKey32.Dispose();
             }
 
             // Every 64-bit entry with this publisher and display name is collected. Only a key
@@ -511,6 +521,7 @@ namespace Installer.Helpers
                         legacyDataModel.UfhArpValueNameList.Add(arpName64);
                     }
 
+                    uninstallKey64.Dispose();
                     continue;
                 }
 
@@ -550,17 +561,18 @@ namespace Installer.Helpers
                 DeleteSubkeyTree(RegistryRootEnum.HKLM, subKeyName);
             }
 
-            var regKey = GetRegKey(RegistryRootEnum.HKLM, UfhArpKeyName);
-            if (regKey == null)
+            using (var regKey = GetRegKey(RegistryRootEnum.HKLM, UfhArpKeyName))
             {
-                return;
-            }
+                if (regKey == null)
+                {
+                    return;
+                }
 
-            foreach (var vName in data.UfhArpValueNameList)
-            {
-                // Each name must still exist under the ARP key, because DeleteValue throws
-                // otherwise.
-                regKey.DeleteValue(vName);
+                foreach (var vName in data.UfhArpValueNameList)
+                {
+                    // A name that is listed twice, or already gone, is skipped.
+                    regKey.DeleteValue(vName, false);
+                }
             }
         }
 
