@@ -650,22 +650,22 @@ namespace Installer.Helpers
         static void SetLinkAssociation(string exeAppPath, string applicationName)
         {
             var appNameWithoutWhitespaces = applicationName.Replace(" ", "");
-            var appNameProtokol = applicationName + " Protocol";
+            var appNameProtocol = applicationName + " Protocol";
             var exeIco = exeAppPath + ", 0";
 
             // The URL scheme key is the lowercased application name without spaces, under the
             // current user's classes, so "Foo App" gives "fooapp".
             var subkeyName = @"SOFTWARE\Classes\" + appNameWithoutWhitespaces.ToLower();
 
-            var kV_classes_default_1 = new KeyValuePair<string, string>(string.Empty, "URL:" + appNameProtokol);
+            var protocolNameValue = new KeyValuePair<string, string>(string.Empty, "URL:" + appNameProtocol);
             // The empty "URL Protocol" value marks the key as a URL scheme handler.
-            var kV_classes_default_2 = new KeyValuePair<string, string>("URL Protocol", string.Empty);
-            var kV_classes_c_Name__icon_default3 = new KeyValuePair<string, string>(string.Empty, exeIco);
-            var kV_classes_Name__icon_default4 = new KeyValuePair<string, string>(string.Empty, "\"" + exeAppPath + "\" \"%1\"");
+            var urlProtocolValue = new KeyValuePair<string, string>("URL Protocol", string.Empty);
+            var defaultIconValue = new KeyValuePair<string, string>(string.Empty, exeIco);
+            var openCommandValue = new KeyValuePair<string, string>(string.Empty, "\"" + exeAppPath + "\" \"%1\"");
 
-            SetValue(RegistryRootEnum.HKCU, subkeyName, kV_classes_default_1, kV_classes_default_2);
-            SetValue(RegistryRootEnum.HKCU, subkeyName + @"\DefaultIcon", kV_classes_c_Name__icon_default3);
-            SetValue(RegistryRootEnum.HKCU, subkeyName + @"\shell\open\command", kV_classes_Name__icon_default4);
+            SetValue(RegistryRootEnum.HKCU, subkeyName, protocolNameValue, urlProtocolValue);
+            SetValue(RegistryRootEnum.HKCU, subkeyName + @"\DefaultIcon", defaultIconValue);
+            SetValue(RegistryRootEnum.HKCU, subkeyName + @"\shell\open\command", openCommandValue);
         }
 
         static void RemoveLinkAssociation(string applicationName)
