@@ -158,9 +158,7 @@ namespace Installer.Helpers
 
             // Existing subkeys are opened writable, and null comes back when the key is missing.
             // With forCreate the key is created if absent. Every root uses the 64-bit view.
-            regKey = !forCreate ? regKey?.OpenSubKey(subKey, true) : regKey?.CreateSubKey(subKey, true);
-
-            return regKey;
+            return !forCreate ? regKey?.OpenSubKey(subKey, true) : regKey?.CreateSubKey(subKey, true);
         }
 
         static string GetSubKeyName(RegistryRootEnum root, RegistryKey registryKey)
@@ -276,14 +274,13 @@ namespace Installer.Helpers
         {
             foreach (var customAssotiation in data.CustomFileAssotiations)
             {
-                var icon = customAssotiation.Icon;
                 // The icon file takes the custom association name with no extension added.
                 // FileMode.Create overwrites any earlier file.
                 var icoPath = Path.Combine(data.IconsFolderPath, customAssotiation.CustomAssotiationName);
 
                 using (var fileStream = new FileStream(icoPath, FileMode.Create))
                 {
-                    icon.Save(fileStream);
+                    customAssotiation.Icon.Save(fileStream);
                 }
 
                 // The association is registered only when the icon file is present.
@@ -434,9 +431,7 @@ namespace Installer.Helpers
                 releaseKey = (int?)ndpKey?.GetValue("Release") ?? 0;
             }
 
-            var netFrameworkVersion = GetFrameworkVersion(releaseKey);
-
-            return netFrameworkVersion >= version;
+            return GetFrameworkVersion(releaseKey) >= version;
         }
 
         /// <summary>
@@ -536,7 +531,7 @@ namespace Installer.Helpers
             // EmbeddedInstaller is read as a DWORD, and any positive value counts as true.
             var isEmbeddedInstaller = uninstallKey?.GetValue("EmbeddedInstaller") != null && (int)uninstallKey.GetValue("EmbeddedInstaller") > 0;
 
-            var res = new RegistryDataModel
+            return new RegistryDataModel
             {
                 ManufacturerName = installerCustomDataModel.ManufacturerName,
                 ApplicationName = installerCustomDataModel.ApplicationName,
@@ -550,8 +545,6 @@ namespace Installer.Helpers
                 Legacy = legacyDataModel,
                 CustomFileAssotiations = installerCustomDataModel.CustomFileAssotiations
             };
-
-            return res;
         }
 
         static void RemoveLegacy(RegistryLegacyDataModel data)
@@ -578,9 +571,8 @@ namespace Installer.Helpers
 
         public static void Write(RegistryDataModel data)
         {
-            var currentTime = DateTime.UtcNow;
             // UTC time as fourteen digits, from year down to seconds.
-            var currentTimeString = currentTime.ToString("yyyyMMddHHmmss");
+            var currentTimeString = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
 
             // The key is named after the application name. GetRegistryDataModel relies on this
             // suffix to tell the current entry from older ones.
